@@ -1,0 +1,12 @@
+using VAShared.Domain.FlightAnalysis.Models;
+
+namespace VAShared.Domain.FlightAnalysis;
+
+/// <summary>
+/// Record equality compares Checks by list reference, not by contents.
+/// </summary>
+public sealed record PhaseScore(
+    AnalysisPhase                           Phase,
+    IReadOnlyList<FlightCheckResult>        Checks,
+    int                                     PointsReceived,
+    int                                     PointsPossible);
