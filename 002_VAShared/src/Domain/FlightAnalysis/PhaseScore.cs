@@ -1,5 +1,3 @@
-using VAShared.Domain.FlightAnalysis.Models;
-
 namespace VAShared.Domain.FlightAnalysis;
 
 /// <summary>
