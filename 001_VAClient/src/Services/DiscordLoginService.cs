@@ -38,7 +38,7 @@ public sealed class DiscordLoginService
     var verifier = Pkce.CreateVerifier();
     var challenge = Pkce.CreateChallenge(verifier);
 
-    var start = await _api.StartLoginAsync(returnUrl: string.Empty, challenge, ct);
+    var start = await _api.StartLoginAsync(redirectUri: string.Empty, challenge, ct);
     OpenBrowser(start.AuthorizeUrl);
 
     var code = await AwaitCodeAsync(start.State, ct);

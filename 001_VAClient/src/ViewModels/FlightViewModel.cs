@@ -29,6 +29,7 @@ public sealed partial class FlightViewModel : ViewModelBase
         _api = api;
         _tracker = tracker;
         PortalAddress = settings.ApiBaseUrl;
+        AirlineName = settings.AirlineName;
 
         _diagnostics = new DispatcherTimer { Interval = DiagnosticsInterval };
         _diagnostics.Tick += (_, _) => UpdateDiagnostics();
@@ -36,6 +37,8 @@ public sealed partial class FlightViewModel : ViewModelBase
     }
 
     public event EventHandler? SignedOut;
+
+    public string AirlineName { get; }
 
     [ObservableProperty] public partial string CrewId { get; set; } = "—";
     [ObservableProperty] public partial string DisplayName { get; set; } = "—";
