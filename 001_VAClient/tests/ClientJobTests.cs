@@ -1,6 +1,4 @@
 using System.Net;
-using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 using VAClient.Services;
 using VAClient.ViewModels;
@@ -46,7 +44,7 @@ public class ClientJobTests : IsolatedTest
                 case "/api/auth/login/result" when request.RequestUri.Query == "?state=s1":
                     return FakePortal.Json(new LoginResultResponse(++polls < 2 ? null : "c1"));
                 case "/api/auth/token" when Read<TokenExchangeRequest>(body) is { Code: "c1" } exchange
-                    && Base64Url(SHA256.HashData(Encoding.ASCII.GetBytes(exchange.CodeVerifier))) == challenge:
+                    && Pkce.CreateChallenge(exchange.CodeVerifier) == challenge:
                     return FakePortal.Json(Tokens("a1", "r1"));
                 default:
                     return FakePortal.Json(new ApiError("refused"), HttpStatusCode.BadRequest);
@@ -68,8 +66,6 @@ public class ClientJobTests : IsolatedTest
         Assert.True(api.IsSignedIn);
         Assert.Equal("r1", store.Read());
     }
-
-    private static string Base64Url(byte[] bytes) => Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 
     [Fact]
     public async Task A_stored_session_is_restored_and_a_401_is_answered_by_one_refresh_and_a_retry()
