@@ -154,16 +154,24 @@ public class ClientJobTests : IsolatedTest
     }
 
     [Theory]
-    [InlineData(HttpStatusCode.OK, 0, 0)]
-    [InlineData(HttpStatusCode.UnprocessableEntity, 0, 1)]
-    [InlineData(HttpStatusCode.ServiceUnavailable, 1, 0)]
-    public async Task Filing_posts_a_finished_flight_parks_a_refusal_and_keeps_it_through_an_outage(HttpStatusCode status, int pending, int rejected)
+    [InlineData(HttpStatusCode.OK, 0, 0, false)]
+    [InlineData(HttpStatusCode.UnprocessableEntity, 0, 1, false)]
+    [InlineData(HttpStatusCode.UnprocessableEntity, 1, 0, true)]
+    [InlineData(HttpStatusCode.ServiceUnavailable, 1, 0, false)]
+    public async Task Filing_posts_a_finished_flight_parks_a_refusal_and_keeps_it_through_an_outage(HttpStatusCode status, int pending, int rejected, bool rejectedCopyFails)
     {
-        var portal = new FakePortal((_, _) => status switch
+        var outboxFolder = Path.Combine(UserFolder, "outbox");
+        var portal = new FakePortal((_, _) =>
         {
-            HttpStatusCode.OK => FakePortal.Json(new CompleteFlightResponse(Guid.NewGuid(), PirepStatus.Pending)),
-            HttpStatusCode.UnprocessableEntity => FakePortal.Json(new ApiError("The landing rate is out of range."), status),
-            _ => new HttpResponseMessage(status),
+            // A folder where the rejected copy goes makes writing it fail, as a full disk would.
+            foreach (var queued in rejectedCopyFails ? Directory.GetFiles(outboxFolder, "*.pirep.json") : [])
+                Directory.CreateDirectory(queued.Replace(".pirep.json", ".rejected.json"));
+            return status switch
+            {
+                HttpStatusCode.OK => FakePortal.Json(new CompleteFlightResponse(Guid.NewGuid(), PirepStatus.Pending)),
+                HttpStatusCode.UnprocessableEntity => FakePortal.Json(new ApiError("The landing rate is out of range."), status),
+                _ => new HttpResponseMessage(status),
+            };
         });
         var outbox = new FlightOutbox(portal.Client());
 
@@ -178,10 +186,10 @@ public class ClientJobTests : IsolatedTest
 
         var outboxStatus = outbox.Status;
         Assert.Equal((pending, rejected), (outboxStatus.Pending, outboxStatus.Rejected));
-        Assert.Equal(pending, Directory.GetFiles(Path.Combine(UserFolder, "outbox"), "*.pirep.json").Length);
-        Assert.Equal(rejected, Directory.GetFiles(Path.Combine(UserFolder, "outbox"), "*.rejected.json").Length);
+        Assert.Equal(pending, Directory.GetFiles(outboxFolder, "*.pirep.json").Length);
+        Assert.Equal(rejected, Directory.GetFiles(outboxFolder, "*.rejected.json").Length);
         Assert.Equal(status == HttpStatusCode.OK, outboxStatus.LastFiled?.Contains("VV101") == true);
-        Assert.Equal(rejected == 1, outboxStatus.LastRejection?.Contains("The landing rate is out of range.") == true);
+        Assert.Equal(status == HttpStatusCode.UnprocessableEntity, outboxStatus.LastRejection?.Contains("The landing rate is out of range.") == true);
     }
 
     [Fact]

@@ -235,9 +235,9 @@ public sealed partial class FlightOutbox
             {
                 // The rejected copy is written before the pending file is deleted, so a failed
                 // write leaves the report pending rather than losing it.
-                TryWrite(PathFor(entry.Report.FlightId, RejectedSuffix),
-                    entry with { RejectedAt = DateTimeOffset.UtcNow, Rejection = reason });
-                Delete(path);
+                if (TryWrite(PathFor(entry.Report.FlightId, RejectedSuffix),
+                    entry with { RejectedAt = DateTimeOffset.UtcNow, Rejection = reason }))
+                    Delete(path);
             }
             else
             {
