@@ -81,7 +81,7 @@ public class ClientJobTests : IsolatedTest
             _ => new HttpResponseMessage(HttpStatusCode.Unauthorized),
         });
         var api = portal.Client(store);
-        var tracker = new AcarsTracker(api, new TestSimulator(null));
+        var tracker = new AcarsTracker(api, new TestSimulator());
         var window = new MainWindowViewModel(new ClientSettings(), api, tracker, new DiscordLoginService(api), UpdateService.Create());
 
         await window.StartAsync();
@@ -100,7 +100,7 @@ public class ClientJobTests : IsolatedTest
     {
         var portal = new FakePortal((request, _) => request.RequestUri!.AbsolutePath == "/api/auth/me" ? FakePortal.Json(Pilot) : FakePortal.Json(Booking));
         var api = portal.Client();
-        var tracker = new AcarsTracker(api, new TestSimulator(null));
+        var tracker = new AcarsTracker(api, new TestSimulator());
         var panel = new FlightViewModel(api, tracker, new ClientSettings());
 
         await panel.RefreshCommand.ExecuteAsync(null);
@@ -151,6 +151,23 @@ public class ClientJobTests : IsolatedTest
         Assert.Equal((FlightPhase.TaxiOut, true, true, "VVA101", 10), (state.Phase, state.SimConnected, state.Reporting, state.Callsign, state.GroundspeedKts));
         Assert.NotNull(state.BlockTime);
         Assert.Equal(AcarsState.Disconnected, tracker.State);
+    }
+
+    [Fact]
+    public async Task Tracking_takes_no_touchdown_from_a_frame_in_flight_that_lacks_the_ground_state()
+    {
+        var climbing = Taxiing with { GroundSpeedKts = 250, OnGround = false, AltitudeAglFt = 8000, VerticalSpeedFpm = 1500 };
+        var portal = new FakePortal((_, _) => FakePortal.Json(new PositionReportResponse(FlightPhase.Climb)));
+        var tracker = new AcarsTracker(portal.Client(), new TestSimulator(climbing, climbing with { OnGround = null }));
+        var ticks = 0;
+        var second = new TaskCompletionSource<AcarsState>();
+        tracker.StateChanged += (_, state) => { if (++ticks == 2) second.TrySetResult(state); };
+
+        tracker.Start(Booking);
+        var state = await second.Task.WaitAsync(TimeSpan.FromSeconds(15));
+        await tracker.StopAsync();
+
+        Assert.Null(state.TouchdownFpm);
     }
 
     [Theory]

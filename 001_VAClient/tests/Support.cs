@@ -68,12 +68,14 @@ public sealed class FakePortal(Func<HttpRequestMessage, string, HttpResponseMess
     }
 }
 
-/// <summary>Stands for the simulator: the same reading on every tick, or none.</summary>
-public sealed class TestSimulator(SimSnapshot? frame) : ISimTelemetrySource
+/// <summary>Stands for the simulator: the given readings one a tick and then the last on every tick, or, given none, no reading.</summary>
+public sealed class TestSimulator(params SimSnapshot?[] frames) : ISimTelemetrySource
 {
-    public bool IsConnected => frame is not null;
+    private int _reads;
 
-    public SimSnapshot? Read() => frame;
+    public bool IsConnected => frames.Any(frame => frame is not null);
+
+    public SimSnapshot? Read() => frames.ElementAtOrDefault(Math.Min(_reads++, frames.Length - 1));
 
     public void Dispose() { }
 }

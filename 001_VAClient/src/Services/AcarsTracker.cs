@@ -218,9 +218,13 @@ public sealed partial class AcarsTracker(
 
             // Must run before the next line, because touchdown uses the vertical speed from the
             // last airborne tick and that line clears it once on the ground. ??= keeps only the
-            // first contact, so a bounce doesn't replace it.
-            _touchdownFpm ??= Touchdown(onGround);
-            _lastAirborneFpm = onGround ? null : frame.VerticalSpeedFpm;
+            // first contact, so a bounce doesn't replace it. A frame without ground data touches
+            // neither, so a gap in flight is never taken for the touchdown.
+            if (frame.OnGround is { } knownOnGround)
+            {
+                _touchdownFpm ??= Touchdown(knownOnGround);
+                _lastAirborneFpm = knownOnGround ? null : frame.VerticalSpeedFpm;
+            }
 
             // The first report carries the block off time, so the API has somewhere
             // to aggregate the block time from.
