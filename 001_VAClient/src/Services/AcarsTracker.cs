@@ -145,9 +145,15 @@ public sealed partial class AcarsTracker(
         }
 
         // Reset only after the loop has ended, so no tick can write into the flight while it is
-        // being cleared.
-        ResetFlight();
-        Publish(AcarsState.Disconnected);
+        // being cleared, and only when no Start has begun a new loop meanwhile.
+        lock (_gate)
+        {
+            if (_loop is null)
+            {
+                ResetFlight();
+                Publish(AcarsState.Disconnected);
+            }
+        }
     }
 
     private async Task RunAsync(CancellationToken ct)
