@@ -70,7 +70,7 @@ internal static class SimConnectFrame
         }
         bool AnyDoorOpen()
         {
-            for (int i = 1; i <= 4; i++)
+            for (int i = 1; i <= SimConnectInterop.MaxInteractivePoints; i++)
                 if (Number($"INTERACTIVE POINT OPEN:{i}") > Stowed) return true;
             return false;
         }

@@ -5,7 +5,7 @@ namespace VAClient.Services.SimConnect;
 
 /// <summary>
 /// The handful of SimConnect calls this capture path needs, plus the
-/// wire layouts they marshal. Kept apart from <see cref="SimConnectSource"/>
+/// wire layouts they marshal. Kept apart from <see cref="SimConnectTelemetrySource"/>
 /// so nothing outside this folder speaks SimConnect.
 /// </summary>
 [SupportedOSPlatform("windows")]
@@ -148,8 +148,8 @@ internal static class SimConnectInterop
         // The capacity only pre-sizes the list. The final frame holds 31 fixed datums, then 8
         // engine datums alternating N2 and throttle (indexes 31–38), then 4 door datums (39–42),
         // for 43 in total.
-        List<SimVariable> num = new(31);
-        num.AddRange([
+        List<SimVariable> variables = new(31);
+        variables.AddRange([
             new SimVariable("PLANE LATITUDE", "degrees"),
             new SimVariable("PLANE LONGITUDE", "degrees"),
             new SimVariable("PLANE HEADING DEGREES TRUE", "degrees"),
@@ -188,12 +188,12 @@ internal static class SimConnectInterop
         // Across looks them up by name, not by position.
         for (int engine = 1; engine <= MaxEngines; engine++)
         {
-            num.Add(new($"TURB ENG N2:{engine}", "percent"));
-            num.Add(new($"GENERAL ENG THROTTLE LEVER POSITION:{engine}", "percent"));
+            variables.Add(new($"TURB ENG N2:{engine}", "percent"));
+            variables.Add(new($"GENERAL ENG THROTTLE LEVER POSITION:{engine}", "percent"));
         }
         for (int point = 1; point <= MaxInteractivePoints; point++)
-            num.Add(new($"INTERACTIVE POINT OPEN:{point}", "percent over 100"));
-        return [.. num];
+            variables.Add(new($"INTERACTIVE POINT OPEN:{point}", "percent over 100"));
+        return [.. variables];
     }
 
     /// <summary>

@@ -17,15 +17,6 @@ public sealed class SimConnectTelemetrySource : ISimTelemetrySource, IDisposable
     private const uint TitleRequest = 2;
     private const string ClientName = "VAClient";
     private const int MaxDrain = 512;
-    private const uint DataTypeFloat64 = 4;
-    private const uint DataTypeString256 = 9;
-    private const uint PeriodSecond = 4;
-    private const uint RecvIdNull = 0;
-    private const uint RecvIdException = 1;
-    private const uint RecvIdQuit = 3;
-    private const uint RecvIdSimObjectData = 8;
-    private const uint ExceptionNameUnrecognized = 7;
-    private const int PayloadOffset = 40;
     private const int TitleLength = 256;
     private static readonly TimeSpan DataTimeout = TimeSpan.FromSeconds(30);
     private readonly double? _serviceCeilingFt;
@@ -112,7 +103,7 @@ public sealed class SimConnectTelemetrySource : ISimTelemetrySource, IDisposable
         try
         {
             if (!SimConnectInterop.Succeeded(SimConnectInterop.SimConnect_Open(
-                    out IntPtr handle, ClientName, IntPtr.Zero, 0, IntPtr.Zero, uint.MaxValue)) || handle == IntPtr.Zero)
+                    out IntPtr handle, ClientName, IntPtr.Zero, 0, IntPtr.Zero, SimConnectInterop.ConfigIndexLocal)) || handle == IntPtr.Zero)
             {
                 // A failed open leaves no state set, so the next Read simply tries again.
                 return false;
@@ -157,14 +148,14 @@ public sealed class SimConnectTelemetrySource : ISimTelemetrySource, IDisposable
         foreach (SimConnectInterop.SimVariable variable in SimConnectInterop.Numeric)
         {
             if (!SimConnectInterop.Succeeded(SimConnectInterop.SimConnect_AddToDataDefinition(
-                    _handle, NumericDefinition, variable.Name, variable.Unit, DataTypeFloat64, 0f, uint.MaxValue)))
+                    _handle, NumericDefinition, variable.Name, variable.Unit, SimConnectInterop.DataTypeFloat64, 0f, SimConnectInterop.Unused)))
             {
                 return false;
             }
         }
 
         return SimConnectInterop.Succeeded(SimConnectInterop.SimConnect_AddToDataDefinition(
-                   _handle, TitleDefinition, "TITLE", null, DataTypeString256, 0f, uint.MaxValue))
+                   _handle, TitleDefinition, "TITLE", null, SimConnectInterop.DataTypeString256, 0f, SimConnectInterop.Unused))
                && Request(NumericRequest, NumericDefinition)
                && Request(TitleRequest, TitleDefinition);
     }
@@ -172,7 +163,7 @@ public sealed class SimConnectTelemetrySource : ISimTelemetrySource, IDisposable
     private bool Request(uint requestId, uint definitionId)
     {
         return SimConnectInterop.Succeeded(SimConnectInterop.SimConnect_RequestDataOnSimObject(
-            _handle, requestId, definitionId, 0, PeriodSecond, 0, 0, 0, 0));
+            _handle, requestId, definitionId, SimConnectInterop.ObjectIdUser, SimConnectInterop.PeriodSecond, 0, 0, 0, 0));
     }
 
     private void Pump()
@@ -211,13 +202,13 @@ public sealed class SimConnectTelemetrySource : ISimTelemetrySource, IDisposable
         }
 
         SimConnectInterop.Recv header = Marshal.PtrToStructure<SimConnectInterop.Recv>(data);
-        if (header.Id == RecvIdNull)
+        if (header.Id == SimConnectInterop.RecvIdNull)
         {
             // A null message means the queue is empty, so draining stops.
             return false;
         }
 
-        if (header.Id == RecvIdQuit)
+        if (header.Id == SimConnectInterop.RecvIdQuit)
         {
             // The simulator has quit, so the handle is closed and the next Read tries to open
             // again.
@@ -225,12 +216,12 @@ public sealed class SimConnectTelemetrySource : ISimTelemetrySource, IDisposable
             return false;
         }
 
-        if (header.Id == RecvIdException)
+        if (header.Id == SimConnectInterop.RecvIdException)
         {
             return Reject(data, size);
         }
 
-        if (header.Id != RecvIdSimObjectData
+        if (header.Id != SimConnectInterop.RecvIdSimObjectData
             || size < Marshal.SizeOf<SimConnectInterop.RecvSimObjectData>())
         {
             // Other message kinds, and data frames too short for their header, are skipped without
@@ -242,7 +233,7 @@ public sealed class SimConnectTelemetrySource : ISimTelemetrySource, IDisposable
             Marshal.PtrToStructure<SimConnectInterop.RecvSimObjectData>(data);
         // The payload begins at a fixed offset past the frame header; ReadNumeric and ReadTitle
         // measure their size checks from the same offset.
-        IntPtr payload = IntPtr.Add(data, PayloadOffset);
+        IntPtr payload = IntPtr.Add(data, SimConnectInterop.DataOffset);
         switch (frame.RequestId)
         {
             case NumericRequest:
@@ -268,7 +259,7 @@ public sealed class SimConnectTelemetrySource : ISimTelemetrySource, IDisposable
             // and EnsureOpen never opens again.
             _definitionRejected = _definitionRejected
                                   || exception.Exception
-                                  == ExceptionNameUnrecognized;
+                                  == SimConnectInterop.ExceptionNameUnrecognized;
         }
 
         Dispose();
@@ -277,12 +268,11 @@ public sealed class SimConnectTelemetrySource : ISimTelemetrySource, IDisposable
 
     private void ReadNumeric(IntPtr payload, uint size, uint elements)
     {
-        const int Offset = PayloadOffset;
         int count = SimConnectInterop.Numeric.Length;
         // A frame whose element count or size does not match the full numeric definition is
         // ignored, and the previous values are kept. For example, with 10 variables, the frame
         // must be at least 40 + 80 = 120 bytes.
-        if (elements != count || size < Offset + (count * sizeof(double)))
+        if (elements != count || size < SimConnectInterop.DataOffset + (count * sizeof(double)))
         {
             return;
         }
@@ -298,7 +288,7 @@ public sealed class SimConnectTelemetrySource : ISimTelemetrySource, IDisposable
 
     private void ReadTitle(IntPtr payload, uint size)
     {
-        if (size < PayloadOffset + TitleLength)
+        if (size < SimConnectInterop.DataOffset + TitleLength)
         {
             return;
         }
