@@ -9,13 +9,13 @@ using Velopack.Logging;
 namespace VAClient.Services;
 
 /// <summary>
-/// Pilot-triggered, silent updates (D-32). The client NEVER fetches
+/// Pilot-triggered, silent updates. The client NEVER fetches
 /// on its own; only <see cref="CheckAsync"/> — which the pilot
 /// triggers from the menu — queries Velopack. An update is downloaded
 /// and staged to apply on the next start — there is no restart
-/// prompt (D-48).
+/// prompt.
 ///
-/// Updates ship on Windows only (D-46). Every path consults
+/// Updates ship on Windows only. Every path consults
 /// <see cref="OperatingSystem.IsWindows"/> first, since on other
 /// platforms Velopack is not used.
 /// </summary>
@@ -28,7 +28,7 @@ public sealed class UpdateService
     /// </summary>
     public const string DefaultFeedUrl = "https://storage.yandexcloud.net/velravio-releases/vaclient/";
 
-    /// <summary>Surfaced to the pilot when update is requested on a non-Windows host (D-46).</summary>
+    /// <summary>Surfaced to the pilot when update is requested on a non-Windows host.</summary>
     public const string UnsupportedReason = "updates are delivered on Windows only";
 
     private readonly string _feedUrl;
@@ -42,7 +42,7 @@ public sealed class UpdateService
 
     /// <summary>
     /// The update service with the feed from appsettings.json's
-    /// updateFeedUrl (D-30) when set, otherwise the shipped default.
+    /// updateFeedUrl when set, otherwise the shipped default.
     /// A missing, unreadable or damaged settings file falls back to
     /// the default.
     /// </summary>
@@ -79,7 +79,7 @@ public sealed class UpdateService
     /// <para>
     /// On Windows this sets <c>AutoApplyOnStartup</c> so the staged
     /// update applies on the next process run — there is no
-    /// restart prompt (D-48).
+    /// restart prompt.
     /// </para>
     /// </summary>
     public static void Bootstrap(string[] args)
