@@ -125,7 +125,7 @@ public sealed class ApiClient
     }
 
     private HttpRequestMessage Request<T>(HttpMethod method, string path, T body) =>
-        new(method, path) { Content = JsonContent.Create(body, (MediaTypeHeaderValue?)null, Json) };
+        new(method, path) { Content = JsonContent.Create(body, options: Json) };
 
     private HttpRequestMessage Request(HttpMethod method, string path) => new(method, path);
 
@@ -139,7 +139,7 @@ public sealed class ApiClient
 
         response.Dispose();
         if (!await EnsureFreshTokenAsync(attempted, ct))
-            throw new ApiException("Your session has expired. Sign in again.", null, null);
+            throw new ApiException("Your session has expired. Sign in again.");
 
         // build runs again because a request message can be sent only once; the retry carries the
         // new token, and a second 401 is returned to the caller unchanged.
@@ -205,7 +205,7 @@ public sealed class ApiClient
         var result = await response.Content.ReadFromJsonAsync<T>(Json, ct);
         // A body of the JSON literal null deserialises to null and is reported instead of being
         // returned.
-        if (result is null) throw new ApiException("The server returned an empty response.", null, null);
+        if (result is null) throw new ApiException("The server returned an empty response.");
         return result;
     }
 
@@ -226,6 +226,6 @@ public sealed class ApiClient
         {
         }
 
-        return new ApiException($"The server returned {(int)response.StatusCode} {response.ReasonPhrase}.", null, response.StatusCode);
+        return new ApiException($"The server returned {(int)response.StatusCode} {response.ReasonPhrase}.", statusCode: response.StatusCode);
     }
 }
