@@ -37,8 +37,8 @@ public static class FlightScorer
                 "Max Service Ceiling",
                 100,
                 "Altitude never above the aircraft's design ceiling",
-                (s, _) => (s?.AltitudeMslFt).HasValue && (s?.ServiceCeilingFt).HasValue
-                    ? s!.AltitudeMslFt <= s.ServiceCeilingFt
+                (s, _) => s.AltitudeMslFt is { } altitude && s.ServiceCeilingFt is { } ceiling
+                    ? altitude <= ceiling
                     : null),
             Ever(AnalysisPhase.PreDeparture, "Parking Brake", 70, "Parking brake set at the stand", (s, _) => s.ParkingBrake),
             Always(AnalysisPhase.PreDeparture, "Engines Off", 100, "Every engine off", (s, _) => AtMost(s.MaxEngineN2Percent, 5)),
