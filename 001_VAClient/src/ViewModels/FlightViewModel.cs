@@ -194,34 +194,33 @@ public sealed partial class FlightViewModel : ViewModelBase
 
         Filed = state.LastFiled;
 
-        Phase = state?.Phase?.ToString() ?? (state?.Reporting == true ? "Waiting for the first report" : "—");
+        Phase = state.Phase?.ToString() ?? (state.Reporting ? "Waiting for the first report" : "—");
         // The invariant culture keeps the decimal point a period; with a comma decimal the comma
         // between latitude and longitude would be ambiguous.
-        Position = state?.Latitude is double lat && state.Longitude is double lon
+        Position = state.Latitude is double lat && state.Longitude is double lon
             ? string.Create(CultureInfo.InvariantCulture, $"{lat:F4}, {lon:F4}")
             : "—";
-        Altitude = state?.AltitudeFt is int alt
+        Altitude = state.AltitudeFt is int alt
             ? string.Create(CultureInfo.InvariantCulture, $"{alt:N0} ft ({state.AltitudeAglFt:N0} ft AGL)")
             : "—";
-        Groundspeed = state?.GroundspeedKts is int gs ? string.Create(CultureInfo.InvariantCulture, $"{gs:N0} kt · {state.VerticalSpeedFpm:N0} fpm") : "—";
+        Groundspeed = state.GroundspeedKts is int gs ? string.Create(CultureInfo.InvariantCulture, $"{gs:N0} kt · {state.VerticalSpeedFpm:N0} fpm") : "—";
         // TotalHours is used so a block time past a day keeps counting instead of wrapping: 1 day
         // 2 h 5 min 9 s shows as "26:05:09".
-        BlockTime = state?.BlockTime is { } block
+        BlockTime = state.BlockTime is { } block
             ? $"{(int)block.TotalHours:00}:{block.Minutes:00}:{block.Seconds:00}"
             : "not off blocks";
-        TouchdownRate = state?.TouchdownFpm is int td ? string.Create(CultureInfo.InvariantCulture, $"{td:N0} fpm") : "—";
-        Score = state?.ScorePercent is int score ? string.Create(CultureInfo.InvariantCulture, $"{score:N0}%") : "—";
+        TouchdownRate = state.TouchdownFpm is int td ? string.Create(CultureInfo.InvariantCulture, $"{td:N0} fpm") : "—";
+        Score = state.ScorePercent is int score ? string.Create(CultureInfo.InvariantCulture, $"{score:N0}%") : "—";
 
-        // Missing counts are treated as zero, so a state without queue figures reads "nothing
-        // waiting". The last arm is reached only when both counts are non-zero.
-        Outbox = (state?.QueuedReports ?? 0, state?.RejectedReports ?? 0) switch
+        // The last arm is reached only when both counts are non-zero.
+        Outbox = (state.QueuedReports, state.RejectedReports) switch
         {
             (0, 0) => "nothing waiting",
             (var queued, 0) => $"{Flights(queued)} waiting for the portal — saved on disk, so the client can be closed",
             (0, var rejected) => $"{Flights(rejected)} refused; nothing will retry them",
             var (queued, rejected) => $"{Flights(queued)} waiting, {Flights(rejected)} refused",
         };
-        Rejection = state?.LastRejection;
+        Rejection = state.LastRejection;
 
         // Arm order matters: a state that is not reporting shows "not started" even if it carries
         // an error.
